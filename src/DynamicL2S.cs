@@ -247,14 +247,14 @@ public class DynamicL2S
         System.CodeDom.Compiler.ICodeCompiler comp = cpd.CreateCompiler();
 
         System.CodeDom.Compiler.CompilerParameters cp = new CompilerParameters();
-        cp.ReferencedAssemblies.Add("system.dll");
-        cp.ReferencedAssemblies.Add("system.xml.dll");
-        cp.ReferencedAssemblies.Add("system.data.dll");
-        cp.ReferencedAssemblies.Add("system.windows.forms.dll");
-        cp.ReferencedAssemblies.Add("system.drawing.dll");
-        cp.ReferencedAssemblies.Add("system.core.dll");
-        cp.ReferencedAssemblies.Add("system.data.linq.dll");
-        cp.ReferencedAssemblies.Add("system.xml.linq.dll");
+        cp.ReferencedAssemblies.Add("System.dll");
+        cp.ReferencedAssemblies.Add("System.Xml.dll");
+        cp.ReferencedAssemblies.Add("System.Data.dll");
+        cp.ReferencedAssemblies.Add("System.Windows.Forms.dll");
+        cp.ReferencedAssemblies.Add("System.Drawing.dll");
+        cp.ReferencedAssemblies.Add("System.Core.dll");
+        cp.ReferencedAssemblies.Add("System.Data.Linq.dll");
+        cp.ReferencedAssemblies.Add("System.Xml.Linq.dll");
 
         // Referencing this assembly lets generated code use types defined here.
         cp.ReferencedAssemblies.Add(System.Reflection.Assembly.GetExecutingAssembly().Location);
