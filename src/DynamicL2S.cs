@@ -25,9 +25,7 @@ public class DynamicL2S
         // together.
         string msg = "";
         if (oconn == null) msg += "Invalid connection object\n";
-        // A null table name passes this check and the regex check, so it reaches GetStructure and
-        // is spliced into SQL as an empty name.
-        if (table == string.Empty || table == "") msg += "Invalid table name\n";
+        if (table == null || table == string.Empty || table == "") msg += "Invalid table name\n";
         else if (table != null && !System.Text.RegularExpressions.Regex.IsMatch(table, @"^[A-Za-z_][A-Za-z0-9_]*$")) msg += "Invalid table name\n";
         // Any argument problem throws before the connection is opened.
         if (msg != "") throw new Exception(msg);
@@ -56,16 +54,23 @@ public class DynamicL2S
 
         foreach (DataRow dr in dt.Rows)
         {
+            // The members take the column name made a C# identifier: a character that cannot stand
+            // in one becomes '_', a leading digit gets a '_' before it, and a name equal to the
+            // table's gets a '1', as a member may not share its class's name.
+            string column = dr["ColumnName"].ToString();
+            string name = System.Text.RegularExpressions.Regex.Replace(column, @"^(?=\d)|\W", "_");
+            if (name == table) name += "1";
+
             //Fields generator
             StringBuilder fieldstr = new StringBuilder("");
             fieldstr.Append("private ");
             // Nullable value-type columns become System.Nullable<T>; strings are reference types
             // and already hold null, so they are never wrapped.
-            if (dr["AllowDBNull"].ToString() == "True" && dr["DataType"].ToString() != "System.String") fieldstr.Append("System.Nullable<");
+            if (dr["AllowDBNull"].ToString() == "True" && ((Type)dr["DataType"]).IsValueType) fieldstr.Append("System.Nullable<");
             fieldstr.Append(dr["DataType"].ToString());
-            if (dr["AllowDBNull"].ToString() == "True" && dr["DataType"].ToString() != "System.String") fieldstr.Append(">");
+            if (dr["AllowDBNull"].ToString() == "True" && ((Type)dr["DataType"]).IsValueType) fieldstr.Append(">");
             fieldstr.Append(" _");
-            fieldstr.Append(dr["ColumnName"].ToString());
+            fieldstr.Append(name);
             fieldstr.Append(";\n");
             sbFields.Append(fieldstr.ToString());
 
@@ -74,18 +79,18 @@ public class DynamicL2S
             //OnColumnChanging
             StringBuilder oncolumnchanging = new StringBuilder("");
             oncolumnchanging.Append("partial void On");
-            oncolumnchanging.Append(dr["ColumnName"].ToString());
+            oncolumnchanging.Append(name);
             oncolumnchanging.Append("Changing(");
-            if (dr["AllowDBNull"].ToString() == "True" && dr["DataType"].ToString() != "System.String") oncolumnchanging.Append("System.Nullable<");
+            if (dr["AllowDBNull"].ToString() == "True" && ((Type)dr["DataType"]).IsValueType) oncolumnchanging.Append("System.Nullable<");
             oncolumnchanging.Append(dr["DataType"].ToString());
-            if (dr["AllowDBNull"].ToString() == "True" && dr["DataType"].ToString() != "System.String") oncolumnchanging.Append(">");
+            if (dr["AllowDBNull"].ToString() == "True" && ((Type)dr["DataType"]).IsValueType) oncolumnchanging.Append(">");
             oncolumnchanging.Append(" value);\n");
             sbMethods.Append(oncolumnchanging.ToString());
 
             //OnColumnChanged
             StringBuilder oncolchanged = new StringBuilder("");
             oncolchanged.Append("partial void On");
-            oncolchanged.Append(dr["ColumnName"].ToString());
+            oncolchanged.Append(name);
             oncolchanged.Append("Changed();\n");
             sbMethods.Append(oncolchanged.ToString());
 
@@ -98,52 +103,54 @@ public class DynamicL2S
             // Storage points LINQ to SQL at the backing field, so the setter's change
             // notifications are bypassed when it loads rows.
             property.Append("[global::System.Data.Linq.Mapping.ColumnAttribute(Storage = \"_");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             property.Append("\", DbType = \"");
             property.Append(dr["DataTypeName"].ToString());
             // For example, DataTypeName "int" with AllowDBNull False gives DbType = "int NOT
             // NULL".
             if (dr["AllowDBNull"].ToString() == "False") property.Append(" NOT NULL");
             property.Append("\"");
+            if (name != column) property.Append(", Name = \"" + column + "\"");
             // IsKey is only filled in because the schema query runs with CommandBehavior.KeyInfo.
             if (dr["IsKey"].ToString() == "True") property.Append(", IsPrimaryKey = true");
             property.Append(")]\n");
             property.Append("public ");
-            if (dr["AllowDBNull"].ToString() == "True" && dr["DataType"].ToString() != "System.String") property.Append("System.Nullable<");
+            if (dr["AllowDBNull"].ToString() == "True" && ((Type)dr["DataType"]).IsValueType) property.Append("System.Nullable<");
             property.Append(dr["DataType"].ToString());
-            if (dr["AllowDBNull"].ToString() == "True" && dr["DataType"].ToString() != "System.String") property.Append(">");
+            if (dr["AllowDBNull"].ToString() == "True" && ((Type)dr["DataType"]).IsValueType) property.Append(">");
             property.Append(" ");
-            property.Append(dr["ColumnName"].ToString());
+            // A name that is a C# keyword, e.g. class, stands as @class.
+            property.Append(new CSharpCodeProvider().CreateEscapedIdentifier(name));
             property.Append("\n");
             property.Append("{\n");
             property.Append("get\n");
             property.Append("{\n");
             property.Append("return this._");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             property.Append(";\n");
             property.Append("}\n");
             property.Append("set\n");
             property.Append("{\n");
             property.Append("if ((this._");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             // The setter fires nothing when the new value equals the stored one, so assigning the
             // same value raises no events.
             property.Append(" != value))\n");
             property.Append("{\n");
             property.Append("this.On");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             property.Append("Changing(value);\n");
             // PropertyChanging is raised before the field is written and PropertyChanged after it,
             // the order LINQ to SQL change tracking relies on.
             property.Append("this.SendPropertyChanging();\n");
             property.Append("this._");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             property.Append(" = value;\n");
             property.Append("this.SendPropertyChanged(\"");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             property.Append("\");\n");
             property.Append("this.On");
-            property.Append(dr["ColumnName"].ToString());
+            property.Append(name);
             property.Append("Changed();\n");
             property.Append("}\n");
             property.Append("}\n");
@@ -155,6 +162,8 @@ public class DynamicL2S
         //Complete class
         StringBuilder cls = new StringBuilder("");
         cls.Append("[global::System.Data.Linq.Mapping.TableAttribute(Name = \""+table+"\")]\n");
+        // A table named like a C# keyword, e.g. event, gives the class @event.
+        table = new CSharpCodeProvider().CreateEscapedIdentifier(table);
         // The table name is used directly as the class identifier, which is why it must match the
         // identifier-only pattern.
         cls.Append("public partial class " + table + " : INotifyPropertyChanging, INotifyPropertyChanged\n");
@@ -202,20 +211,26 @@ public class DynamicL2S
         DataTable dtschema = null;
         oconn.Open();
 
-        using (IDbCommand ocmd = oconn.CreateCommand())
+        // Closed in finally, so a failing query (a missing table, no rights) leaves it closed too.
+        try
         {
-            // WHERE 1=0 returns no rows, so only column metadata is read.
-            string sqlschema = "SELECT * FROM " + table + " WHERE 1=0";
-            ocmd.CommandType = System.Data.CommandType.Text;
-            ocmd.CommandText = sqlschema;
-            using (IDataReader rdr = ocmd.ExecuteReader(System.Data.CommandBehavior.KeyInfo))
+            using (IDbCommand ocmd = oconn.CreateCommand())
             {
-                dtschema = rdr.GetSchemaTable();
-                rdr.Close();
-            }//reader using ends here
-        }//command using ends here
-
-        oconn.Close();
+                // WHERE 1=0 returns no rows, so only column metadata is read.
+                string sqlschema = "SELECT * FROM " + table + " WHERE 1=0";
+                ocmd.CommandType = System.Data.CommandType.Text;
+                ocmd.CommandText = sqlschema;
+                using (IDataReader rdr = ocmd.ExecuteReader(System.Data.CommandBehavior.KeyInfo))
+                {
+                    dtschema = rdr.GetSchemaTable();
+                    rdr.Close();
+                }//reader using ends here
+            }//command using ends here
+        }
+        finally
+        {
+            oconn.Close();
+        }
 
         return dtschema;
     }
@@ -232,13 +247,15 @@ public class DynamicL2S
 
         string s = code;
 
-        // Takes the first line containing "class" and keeps the last word before the colon, e.g.
+        // Takes the first line containing "class " and keeps the last word before the colon, e.g.
         // "public partial class Orders : ..." gives "Orders".
-        string str = s.Split('\n').First(r => r.Contains("class"));
+        string str = s.Split('\n').First(r => r.Contains("class "));
         str = str.Split(':')[0];
         str = str.Trim();
         str = str.Split(' ')[str.Split(' ').Length - 1];
         str = str.Trim();
+        // A keyword class name stands escaped, e.g. @event, but the type is named event.
+        str = str.TrimStart('@');
 
         tbl = str;
 

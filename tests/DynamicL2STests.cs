@@ -75,4 +75,22 @@ public class DynamicL2STests
         t.GetProperty("total").SetValue(order, 9.5m);
         Assert.Empty(seen);
     }
+
+    [Fact]
+    public void L2SClassObjectMapsNamesThatAreNoPlainCSharpIdentifiers()
+    {
+        var conn = new NpgsqlConnection(Db);
+        conn.Open();
+        new NpgsqlCommand("DROP TABLE IF EXISTS classes, event; CREATE TABLE classes (classes integer, "
+            + "\"order date\" date, \"class\" text, photo bytea); CREATE TABLE event (id integer)", conn).ExecuteNonQuery();
+        conn.Close();
+
+        Type t = DynamicL2S.L2SClassObject(conn, "classes").GetType();
+        Assert.Equal("cseval.classes", t.FullName);
+        Assert.Equal("classes", t.GetProperty("classes1").GetCustomAttribute<ColumnAttribute>().Name);
+        Assert.Equal("order date", t.GetProperty("order_date").GetCustomAttribute<ColumnAttribute>().Name);
+        Assert.Equal(typeof(string), t.GetProperty("class").PropertyType);
+        Assert.Equal(typeof(byte[]), t.GetProperty("photo").PropertyType);
+        Assert.Equal("cseval.event", DynamicL2S.L2SClassObject(conn, "event").GetType().FullName);
+    }
 }
