@@ -25,7 +25,7 @@ public class DynamicL2S
         // together.
         string msg = "";
         if (oconn == null) msg += "Invalid connection object\n";
-        if (table == null || table == string.Empty || table == "") msg += "Invalid table name\n";
+        if (string.IsNullOrEmpty(table)) msg += "Invalid table name\n";
         else if (table != null && !System.Text.RegularExpressions.Regex.IsMatch(table, @"^[A-Za-z_][A-Za-z0-9_]*$")) msg += "Invalid table name\n";
         // Any argument problem throws before the connection is opened.
         if (msg != "") throw new Exception(msg);
